@@ -105,7 +105,7 @@ namespace Assets.Scenes
 
             setButton
                 .OnClickAsObservable()
-                .SelectMany(_ => { return utilityManager.Api.SetSkinObservable(SkinIndexToId(scrollCenterIndex)); })
+                .SelectMany(_ => { return utilityManager.Api.SetSkinObservable(SkinIndexToId(scrollCenterIndex), false); })
                 .Subscribe(_ =>
                 {
                     utilityManager.SkinCollection.SelectedSkinIndex = scrollCenterIndex;
@@ -128,7 +128,7 @@ namespace Assets.Scenes
 
             yesButton
                 .OnClickAsObservable()
-                .SelectMany(_ => { return utilityManager.Api.PurchaseSkinObservable(SkinIndexToId(scrollCenterIndex)); })
+                .SelectMany(_ => { return utilityManager.Api.PurchaseSkinObservable(SkinIndexToId(scrollCenterIndex), false); })
                 .SelectMany(response =>
                 {
                     if (!response.Success)
@@ -188,7 +188,7 @@ namespace Assets.Scenes
 
         public void Open()
         {
-            utilityManager.Api.GetUserSkinsObservable()
+            utilityManager.Api.GetUserSkinsObservable(false)
                 .Subscribe(response =>
                 {
                     if (!response.Success)

@@ -8,7 +8,7 @@ namespace Assets.Scenes.SyleRo
 
         public string AccessToken { get; set; }
 
-        public string SuccplusId { get; set; }
+        public string RentevanId { get; set; }
 
         public int PermissionLevel { get; set; }
 

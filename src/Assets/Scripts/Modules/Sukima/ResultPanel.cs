@@ -295,7 +295,7 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
             gameCoinsCounter.Initialize(texture, null, 0, 0, true);
         }
 
-        public IObservable<Unit> CoinAnimation(ApiResponse<StageResultModel> response)
+        public IObservable<Unit> CoinAnimation(Assets.Scenes.SyleRo.ApiResponse<StageResultModel> response)
         {
             return Observable.ReturnUnit();
         }

@@ -1,7 +1,6 @@
 using Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima;
 using Assets.Scenes.SyleRo.Models;
 using DG.Tweening;
-using DO.Audio;
 using Albevio.Battle;
 using Spine.Unity;
 using System;
@@ -435,7 +434,7 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
                 })
                 .Subscribe(_ =>
                 {
-                    this.offScreenLayer.ResetPlayer(reset: true);
+                    this.offScreenLayer.ResetPlayer(disposing: true);
                     this.gameOverDisposable.Dispose();
                     this.lockedTransition = false;
                     this.pointsMultipliedState = EPointMulipliedState.ONE;

@@ -1,0 +1,64 @@
+using UniRx;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Assets.Scenes.SyleRo
+{
+    /// <summary>
+    /// Window telling the player that a request to the server failed.
+    /// </summary>
+    public class ApiErrorWindow : MonoBehaviour
+    {
+        private const string DefaultMessage = "通信エラーが発生しました。\nA network error occurred. Please try again later.";
+
+        [SerializeField]
+        private Text messageText;
+
+        [SerializeField]
+        private Button closeButton;
+
+        private bool closeButtonBound;
+
+        /// <summary>
+        /// Message shown by the window.
+        /// </summary>
+        public string Message => this.messageText != null ? this.messageText.text : null;
+
+        private void Awake()
+        {
+            this.BindCloseButton();
+        }
+
+        /// <summary>
+        /// Shows the window with the message.
+        /// </summary>
+        /// <param name="message">message to show; null for the default one</param>
+        public void Show(string message)
+        {
+            this.BindCloseButton();
+            this.messageText.text = string.IsNullOrEmpty(message) ? ApiErrorWindow.DefaultMessage : message;
+            this.gameObject.SetActive(true);
+        }
+
+        /// <summary>
+        /// Hides the window.
+        /// </summary>
+        public void Hide()
+        {
+            this.gameObject.SetActive(false);
+        }
+
+        private void BindCloseButton()
+        {
+            if (this.closeButtonBound || this.closeButton == null)
+            {
+                return;
+            }
+
+            this.closeButtonBound = true;
+            this.closeButton.OnClickAsObservable()
+                .Subscribe(_ => this.Hide())
+                .AddTo(this);
+        }
+    }
+}

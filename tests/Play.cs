@@ -1,0 +1,136 @@
+using System.IO;
+using System.Reflection;
+using Sukima.Example;
+using Sukima.Stubs;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Sukima.Tests
+{
+    /// <summary>
+    /// Starts the game as the example does: the server stand-in on a free loopback port, the example's scenes on the
+    /// engine stand-in, PlayerPrefs and server state in a temporary folder.
+    /// </summary>
+    public sealed class Play : System.IDisposable
+    {
+        private static bool registered;
+
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "sukima-test-" + System.Guid.NewGuid().ToString("N"));
+
+        public readonly GameServer Server;
+
+        public Play(bool serverUp = true)
+        {
+            Directory.CreateDirectory(this.Folder);
+            System.Environment.SetEnvironmentVariable("SUKIMA_PLAYERPREFS", Path.Combine(this.Folder, "prefs.json"));
+            this.Server = new GameServer(Path.Combine(this.Folder, "server.json"));
+            this.Server.Start();
+            // With the server down, the requests go to a port where nothing listens.
+            System.Environment.SetEnvironmentVariable("SUKIMA_SERVER", this.Server.Url);
+            if (!serverUp)
+            {
+                this.Server.Dispose();
+            }
+            if (!registered)
+            {
+                Scenes.Register();
+                registered = true;
+            }
+            this.Restart();
+        }
+
+        public UtilityManager Utility => GameObject.FindGameObjectWithTag("GameController").GetComponent<UtilityManager>();
+
+        /// <summary>
+        /// Starts the game again from the entry scene, as a player who starts it anew.
+        /// </summary>
+        public void Restart()
+        {
+            Host.Start(Scenes.Entry);
+        }
+
+        /// <summary>
+        /// Runs frames until GameTop has signed in, filled its panels and faded in.
+        /// </summary>
+        public void UntilGameTop()
+        {
+            this.Until(() => Host.Find("GameTop") != null && Host.Find("Filter") == null);
+        }
+
+        /// <summary>
+        /// Runs frames until the game scene has loaded its assets and finished the countdown.
+        /// </summary>
+        public void UntilGameStarted()
+        {
+            this.Until(() => Host.Find("SukimaGame") != null && (bool)Field(Host.Find("SukimaGame").GetComponent<Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima.SukimaGame>(), "isGameStarted"));
+        }
+
+        public void Until(System.Func<bool> done, float seconds = 20f)
+        {
+            Assert.True(Host.RunUntil(done, seconds), "timed out");
+        }
+
+        /// <summary>
+        /// Subscribes and runs frames until the first value.
+        /// </summary>
+        public T Await<T>(UniRx.IObservable<T> source)
+        {
+            var received = false;
+            var value = default(T);
+            UniRx.Observable.Subscribe(source, x =>
+            {
+                value = x;
+                received = true;
+            });
+            this.Until(() => received);
+            return value;
+        }
+
+        public GameObject Find(string name, int nth = 1)
+        {
+            var found = Host.Find(name, nth);
+            Assert.True(found != null, "no active object " + name);
+            return found;
+        }
+
+        public T Get<T>(string name) where T : Component
+        {
+            return this.Find(name).GetComponent<T>();
+        }
+
+        public void Click(string name, int nth = 1)
+        {
+            Host.Click(this.Find(name, nth));
+            Host.RunFrame();
+        }
+
+        /// <summary>
+        /// A private field, as the inspector shows it.
+        /// </summary>
+        public static object Field(object target, string name)
+        {
+            for (var type = target.GetType(); type != null; type = type.BaseType)
+            {
+                var field = type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+                if (field != null)
+                {
+                    return field.GetValue(target);
+                }
+            }
+            throw new System.MissingFieldException(name);
+        }
+
+        public static void SetField(object target, string name, object value)
+        {
+            target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
+        }
+
+        public void Dispose()
+        {
+            this.Server.Dispose();
+            Directory.Delete(this.Folder, true);
+        }
+    }
+}

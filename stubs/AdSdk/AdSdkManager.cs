@@ -9,9 +9,6 @@ public class AdSdkManager : Singleton<AdSdkManager>
     /// <summary>The app id given to Init (null before).</summary>
     public string AppId { get; private set; }
 
-    /// <summary>How many rewarded ads played.</summary>
-    public int PlayedAds { get; private set; }
-
     /// <summary>Connects the SDK to the ad account of <paramref name="appId"/>.</summary>
     public void Init(string appId)
     {
@@ -31,7 +28,6 @@ public class AdSdkManager : Singleton<AdSdkManager>
             bool played = !string.IsNullOrEmpty(this.AppId);
             if (played)
             {
-                this.PlayedAds++;
                 Debug.Log("AdSdk: played rewarded ad '" + rewardId + "', reward " + rewardNum + " x " + rewardName);
             }
             else

@@ -14,9 +14,6 @@ namespace DG.Tweening
         [NonSerialized]
         private readonly List<Tween> tweens = new List<Tween>();
 
-        /// <summary>Number of tweens still running.</summary>
-        public int RunningTweens => this.tweens.Count;
-
         /// <summary>Hands a new tween to the runner, making the runner first if there is none.</summary>
         internal static void Add(Tween tween)
         {

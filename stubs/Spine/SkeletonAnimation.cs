@@ -30,7 +30,7 @@ namespace Spine.Unity
             get
             {
                 TrackEntry entry = this.animationState.GetCurrent(0);
-                return entry == null ? string.Empty : entry.Animation.Name;
+                return entry == null ? string.Empty : entry.AnimationName;
             }
         }
 

@@ -27,10 +27,6 @@ namespace UniRx
     {
         public static readonly Unit Default = new Unit();
 
-        public override bool Equals(object obj) => obj is Unit;
-
-        public override int GetHashCode() => 0;
-
         public override string ToString() => "()";
     }
 
@@ -99,15 +95,10 @@ namespace UniRx
         }
 
         /// <summary>Removes and disposes the item.</summary>
-        public bool Remove(IDisposable item)
+        public void Remove(IDisposable item)
         {
-            if (!this.items.Remove(item))
-            {
-                return false;
-            }
-
+            this.items.Remove(item);
             item.Dispose();
-            return true;
         }
 
         /// <summary>Disposes and removes every item; the group stays usable.</summary>
@@ -235,11 +226,9 @@ namespace UniRx
 
         public void OnCompleted()
         {
-            if (!this.stopped)
-            {
-                this.stopped = true;
-                this.onCompleted?.Invoke();
-            }
+            var run = this.stopped ? null : this.onCompleted;
+            this.stopped = true;
+            run?.Invoke();
         }
     }
 

@@ -31,11 +31,8 @@ namespace UniRx
             }
         }
 
-        /// <summary>
-        /// Runs <paramref name="action"/> from the dispatcher's Update once engine time has reached now +
-        /// <paramref name="dueTime"/>, never in the tick in which it was scheduled; with a period, again every
-        /// period, at most once a frame. Disposing the result cancels it.
-        /// </summary>
+        /// <summary>Runs the action from Update once engine time reaches now + dueTime, never in the tick that
+        /// scheduled it; with a period, again every period, at most once a frame. Dispose cancels.</summary>
         internal static IDisposable Schedule(TimeSpan dueTime, TimeSpan? period, Action action)
         {
             var work = new Work
@@ -48,10 +45,7 @@ namespace UniRx
             return work;
         }
 
-        /// <summary>
-        /// Runs <paramref name="body"/> as a coroutine of the dispatcher. An exception it throws goes to the
-        /// observer's OnError. Disposing the result stops it.
-        /// </summary>
+        /// <summary>Runs the body as a coroutine of the dispatcher; its exceptions go to OnError. Dispose stops it.</summary>
         internal static IDisposable Run<T>(IEnumerator body, IObserver<T> observer, Action onYield, Action onEnd)
         {
             var runner = new CoroutineRun { Owner = Instance };

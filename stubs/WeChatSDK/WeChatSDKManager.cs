@@ -15,9 +15,6 @@ namespace WeChatSDK
         /// <summary>True after Init.</summary>
         public bool IsInitialized { get; private set; }
 
-        /// <summary>How many images were shared.</summary>
-        public int SharedImages { get; private set; }
-
         /// <summary>Connects to the WeChat service.</summary>
         public void Init()
         {
@@ -34,8 +31,7 @@ namespace WeChatSDK
                 return;
             }
 
-            this.SharedImages++;
-            Debug.Log("WeChatSDK: shared a screenshot (" + this.SharedImages + ")");
+            Debug.Log("WeChatSDK: shared a screenshot");
         }
     }
 }

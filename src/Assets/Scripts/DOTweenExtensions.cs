@@ -13,9 +13,6 @@ public static class DOTweenExtensions
     /// <summary>
     /// Scales the transform uniformly to <paramref name="endValue"/>.
     /// </summary>
-    /// <param name="transform">transform to scale</param>
-    /// <param name="endValue">final scale on every axis</param>
-    /// <param name="duration">duration in seconds</param>
     public static IObservable<Unit> DOScaleObservable(this Transform transform, float endValue, float duration)
     {
         return DOTweenExtensions.FromTween(() => transform.DOScale(endValue, duration));
@@ -24,9 +21,6 @@ public static class DOTweenExtensions
     /// <summary>
     /// Scales the transform to <paramref name="endValue"/>.
     /// </summary>
-    /// <param name="transform">transform to scale</param>
-    /// <param name="endValue">final local scale</param>
-    /// <param name="duration">duration in seconds</param>
     public static IObservable<Unit> DOScaleObservable(this Transform transform, Vector3 endValue, float duration)
     {
         return DOTweenExtensions.FromTween(() => transform.DOScale(endValue, duration));
@@ -35,10 +29,6 @@ public static class DOTweenExtensions
     /// <summary>
     /// Moves the transform to the local position <paramref name="endValue"/>.
     /// </summary>
-    /// <param name="transform">transform to move</param>
-    /// <param name="endValue">final local position</param>
-    /// <param name="duration">duration in seconds</param>
-    /// <param name="snapping">whether the position is rounded to whole units on the way</param>
     public static IObservable<Unit> DOLocalMoveObservable(this Transform transform, Vector3 endValue, float duration, bool snapping = false)
     {
         return DOTweenExtensions.FromTween(() => transform.DOLocalMove(endValue, duration, snapping));
@@ -47,10 +37,6 @@ public static class DOTweenExtensions
     /// <summary>
     /// Fades the alpha of a colour to <paramref name="endValue"/>.
     /// </summary>
-    /// <param name="getter">reads the colour</param>
-    /// <param name="setter">writes the colour</param>
-    /// <param name="endValue">final alpha</param>
-    /// <param name="duration">duration in seconds</param>
     public static IObservable<Unit> ToAlphaObservable(DOGetter<Color> getter, DOSetter<Color> setter, float endValue, float duration)
     {
         return DOTweenExtensions.FromTween(() => DOTween.ToAlpha(getter, setter, endValue, duration));
@@ -59,10 +45,6 @@ public static class DOTweenExtensions
     /// <summary>
     /// Changes a colour to <paramref name="endValue"/>.
     /// </summary>
-    /// <param name="getter">reads the colour</param>
-    /// <param name="setter">writes the colour</param>
-    /// <param name="endValue">final colour</param>
-    /// <param name="duration">duration in seconds</param>
     public static IObservable<Unit> ToColorObservable(DOGetter<Color> getter, DOSetter<Color> setter, Color endValue, float duration)
     {
         return DOTweenExtensions.FromTween(() => DOTween.To(getter, setter, endValue, duration));

@@ -9,7 +9,7 @@ namespace Assets.Scenes.SyleRo
     /// </summary>
     public class ApiErrorWindow : MonoBehaviour
     {
-        private const string DefaultMessage = "通信エラーが発生しました。\nA network error occurred. Please try again later.";
+        private const string DefaultMessage = "网络错误，请稍后再试。\nA network error occurred. Please try again later.";
 
         [SerializeField]
         private Text messageText;

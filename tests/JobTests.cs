@@ -250,9 +250,8 @@ namespace Sukima.Tests
             play.Get<TexturedNumber>("Timer").Value = 1;
             play.Until(() => panel.localScale.x == 1f && Host.Find("GameOverLabel") != null);
             Assert.Null(Host.Find("Continue"));
-            var ads = AdSdkManager.Instance.PlayedAds;
             play.Click("Video");
-            Assert.Equal(ads + 1, AdSdkManager.Instance.PlayedAds);
+            Assert.Contains(play.Log, line => line.StartsWith("AdSdk: played rewarded ad"));
             play.Click("Continue");
             play.Until(() => !(bool)Play.Field(game, "isGameOver"));
             Assert.Equal(30, play.Get<TexturedNumber>("Timer").Value);
@@ -293,9 +292,8 @@ namespace Sukima.Tests
             Assert.Equal(coins.ToString(), play.Get<Text>("PopCoins").text);
             play.Click("DoubleCoins");
             Assert.Equal((2 * coins).ToString(), play.Get<Text>("PopCoins").text);
-            var shared = WeChatSDKManager.Instance.SharedImages;
             play.Click("Share");
-            Assert.Equal(shared + 1, WeChatSDKManager.Instance.SharedImages);
+            Assert.Contains("WeChatSDK: shared a screenshot", play.Log);
 
             play.Click("Next");
             play.Until(() => (int)Play.Field(game, "currentGameStage") == 1 && !(bool)Play.Field(game, "lockedTransition"));

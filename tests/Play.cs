@@ -21,6 +21,11 @@ namespace Sukima.Tests
 
         public readonly GameServer Server;
 
+        /// <summary>
+        /// Every Debug line since the start.
+        /// </summary>
+        public readonly System.Collections.Generic.List<string> Log = new System.Collections.Generic.List<string>();
+
         public Play(bool serverUp = true)
         {
             Directory.CreateDirectory(this.Folder);
@@ -38,6 +43,7 @@ namespace Sukima.Tests
                 Scenes.Register();
                 registered = true;
             }
+            Host.Logged += this.Log.Add;
             this.Restart();
         }
 
@@ -129,6 +135,7 @@ namespace Sukima.Tests
 
         public void Dispose()
         {
+            Host.Logged -= this.Log.Add;
             this.Server.Dispose();
             Directory.Delete(this.Folder, true);
         }

@@ -87,8 +87,7 @@ namespace Sukima.Tests
             play.UntilGameTop();
 
             play.Click("Start");
-            play.UntilGameStarted();
-            var game = play.Get<SukimaGame>("SukimaGame");
+            var game = play.UntilGameStarted();
             Assert.Equal(2, Play.Field(game, "currentGameStage"));
             Assert.Same(StageManager.Stages[2], Play.Field(game, "levels"));
         }
@@ -207,7 +206,7 @@ namespace Sukima.Tests
             play.Until(() => Host.Find("Fade") == null);
             var countdown = play.Get<TexturedNumber>("Countdown");
             Assert.True(countdown.Value > 1);
-            play.UntilGameStarted();
+            var game = play.UntilGameStarted();
 
             var circle = play.Find("Circle(Clone)").transform;
             var before = circle.localPosition;
@@ -220,7 +219,6 @@ namespace Sukima.Tests
             play.Until(() => Mathf.Abs(circle.localPosition.y) > 180f);
             var timer = play.Get<TexturedNumber>("Timer").Value;
             Host.Press(play.Find("Shoot"));
-            var game = play.Get<SukimaGame>("SukimaGame");
             play.Until(() => (int)Play.Field(game, "currentLevelInPlay") == 2);
             play.Until(() => !(bool)Play.Field(game, "isLevelTransition"));
             Host.Run(1f);
@@ -243,8 +241,7 @@ namespace Sukima.Tests
             using var play = new Play();
             play.UntilGameTop();
             play.Click("Start");
-            play.UntilGameStarted();
-            var game = play.Get<SukimaGame>("SukimaGame");
+            var game = play.UntilGameStarted();
             var panel = play.Find("ResultPanel").transform;
 
             play.Get<TexturedNumber>("Timer").Value = 1;
@@ -270,8 +267,7 @@ namespace Sukima.Tests
             using var play = new Play();
             play.UntilGameTop();
             play.Click("Start");
-            play.UntilGameStarted();
-            var game = play.Get<SukimaGame>("SukimaGame");
+            var game = play.UntilGameStarted();
             var panel = play.Find("ResultPanel").transform;
             play.Get<TexturedNumber>("Timer").Value = 99;
 
@@ -340,8 +336,7 @@ namespace Sukima.Tests
             Assert.False(play.Await(api.TestOneTimeTokenObservable(token)).Success);
 
             play.Click("Start");
-            play.UntilGameStarted();
-            var game = play.Get<SukimaGame>("SukimaGame");
+            var game = play.UntilGameStarted();
             AssetBundle bundle = null;
             game.StartCoroutine(game.LoadAssetBundle(play.Server.Url + "/v1/system", ab => bundle = ab));
             play.Until(() => bundle != null);

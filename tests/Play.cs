@@ -68,9 +68,10 @@ namespace Sukima.Tests
         /// <summary>
         /// Runs frames until the game scene has loaded its assets and finished the countdown.
         /// </summary>
-        public void UntilGameStarted()
+        public Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima.SukimaGame UntilGameStarted()
         {
-            this.Until(() => Host.Find("SukimaGame") != null && (bool)Field(Host.Find("SukimaGame").GetComponent<Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima.SukimaGame>(), "isGameStarted"));
+            this.Until(() => Host.Find("SukimaGame") != null && (bool)Field(this.Get<Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima.SukimaGame>("SukimaGame"), "isGameStarted"));
+            return this.Get<Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima.SukimaGame>("SukimaGame");
         }
 
         public void Until(System.Func<bool> done, float seconds = 20f)

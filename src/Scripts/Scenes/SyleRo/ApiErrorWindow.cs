@@ -17,16 +17,11 @@ namespace Assets.Scenes.SyleRo
         [SerializeField]
         private Button closeButton;
 
-        private bool closeButtonBound;
-
-        /// <summary>
-        /// Message shown by the window.
-        /// </summary>
-        public string Message => this.messageText != null ? this.messageText.text : null;
-
         private void Awake()
         {
-            this.BindCloseButton();
+            this.closeButton.OnClickAsObservable()
+                .Subscribe(_ => this.Hide())
+                .AddTo(this);
         }
 
         /// <summary>
@@ -35,8 +30,7 @@ namespace Assets.Scenes.SyleRo
         /// <param name="message">message to show; null for the default one</param>
         public void Show(string message)
         {
-            this.BindCloseButton();
-            this.messageText.text = string.IsNullOrEmpty(message) ? ApiErrorWindow.DefaultMessage : message;
+            this.messageText.text = message ?? ApiErrorWindow.DefaultMessage;
             this.gameObject.SetActive(true);
         }
 
@@ -46,19 +40,6 @@ namespace Assets.Scenes.SyleRo
         public void Hide()
         {
             this.gameObject.SetActive(false);
-        }
-
-        private void BindCloseButton()
-        {
-            if (this.closeButtonBound || this.closeButton == null)
-            {
-                return;
-            }
-
-            this.closeButtonBound = true;
-            this.closeButton.OnClickAsObservable()
-                .Subscribe(_ => this.Hide())
-                .AddTo(this);
         }
     }
 }

@@ -30,17 +30,11 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
         public IObservable<Unit> OnReturn => this.returnButton.OnClickAsObservable();
 
         /// <summary>
-        /// Coins shown by the pop-up.
-        /// </summary>
-        public int Coins { get; private set; }
-
-        /// <summary>
         /// Shows the pop-up with the coins to be gained.
         /// </summary>
         /// <param name="coins">coins the player gets</param>
         public void Show(int coins)
         {
-            this.Coins = coins;
             this.coinsText.text = coins.ToString();
             this.gameObject.SetActive(true);
         }

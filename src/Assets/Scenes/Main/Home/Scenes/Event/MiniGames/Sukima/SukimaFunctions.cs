@@ -13,26 +13,24 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
         /// <summary>
         /// Picks an index at random, each with a chance proportional to its rate.
         /// </summary>
-        /// <returns>the picked index (0 when no rate is positive)</returns>
+        /// <returns>the picked index</returns>
         public static int SelectByProbability(int[] rates)
         {
             int total = 0;
-            foreach (int rate in rates ?? new int[0])
+            foreach (int rate in rates)
             {
-                total += Mathf.Max(rate, 0);
+                total += rate;
             }
 
             int roll = Random.Range(0, total);
-            for (int i = 0; total > 0 && i < rates.Length; i++)
+            int index = 0;
+            while (roll >= rates[index])
             {
-                roll -= Mathf.Max(rates[i], 0);
-                if (roll < 0)
-                {
-                    return i;
-                }
+                roll -= rates[index];
+                index++;
             }
 
-            return 0;
+            return index;
         }
 
         /// <summary>

@@ -34,16 +34,6 @@ namespace Spine.Unity
             }
         }
 
-        /// <summary>Whether the animation on track 0 loops.</summary>
-        public bool AnimationLoop
-        {
-            get
-            {
-                TrackEntry entry = this.animationState.GetCurrent(0);
-                return entry != null && entry.Loop;
-            }
-        }
-
         private void Update()
         {
             this.animationState.Update(Time.deltaTime * this.timeScale);

@@ -33,10 +33,9 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>A sound asset (no samples) lasting one second.</summary>
+    /// <summary>A sound asset (no samples).</summary>
     public sealed class AudioClip : Object
     {
-        public float length => 1f;
     }
 
     /// <summary>Plays clips: Play logs "&lt;object name&gt; plays &lt;clip name&gt;".</summary>
@@ -44,8 +43,6 @@ namespace UnityEngine
     {
         [SerializeField]
         private float m_Volume = 1f;
-
-        private float playingUntil = -1f;
 
         public float volume
         {
@@ -56,19 +53,13 @@ namespace UnityEngine
         [field: SerializeField]
         public AudioClip clip { get; set; }
 
-        /// <summary>True from Play until Stop or the end of the clip.</summary>
-        public bool isPlaying => Time.time < this.playingUntil;
-
         public void Play()
         {
             if (this.clip != null)
             {
-                this.playingUntil = Time.time + this.clip.length;
                 Debug.Log(this.name + " plays " + this.clip.name);
             }
         }
-
-        public void Stop() => this.playingUntil = -1f;
     }
 
     public sealed class Shader : Object
@@ -101,9 +92,6 @@ namespace UnityEngine
     public sealed class AssetBundle : Object
     {
         public byte[] bytes { get; internal set; }
-        public bool unloaded { get; private set; }
-
-        public void Unload(bool unloadAllLoadedObjects) => this.unloaded = true;
     }
 
     public struct AnimatorStateInfo
@@ -183,19 +171,11 @@ namespace UnityEngine
 
         public static bool HasKey(string key) => Values.ContainsKey(key);
         public static int GetInt(string key, int defaultValue = 0) => Values.TryGetValue(key, out object v) && v is int i ? i : defaultValue;
-        public static float GetFloat(string key, float defaultValue = 0f) => Values.TryGetValue(key, out object v) && v is float f ? f : defaultValue;
         public static string GetString(string key, string defaultValue = "") => Values.TryGetValue(key, out object v) && v is string s ? s : defaultValue;
         public static void SetInt(string key, int value) => Set(key, value);
-        public static void SetFloat(string key, float value) => Set(key, value);
         public static void SetString(string key, string value) => Set(key, value ?? "");
 
         public static void DeleteKey(string key) => Set(key, null);
-
-        public static void DeleteAll()
-        {
-            Values.Clear();
-            Save();
-        }
 
         /// <summary>Writes the file: a flat JSON object (ints as integers, floats with a decimal point, strings).</summary>
         public static void Save()

@@ -3,7 +3,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 
@@ -191,7 +190,7 @@ namespace UnityEngine
             roots.ToList().ForEach(root => AwakeTree(root, false));
         }
 
-        /// <summary>Answers from other threads, Start, Update, LateUpdate, coroutines, physics, destroys, scene load.</summary>
+        /// <summary>Answers from other threads, Start, Update, coroutines, physics, destroys, scene load.</summary>
         internal static void Frame(float deltaTime)
         {
             Time.Advance(deltaTime);
@@ -205,13 +204,15 @@ namespace UnityEngine
             queued.ToList().ForEach(action => action());
             List<MonoBehaviour> scripts = AllObjects().Where(go => go.activeInHierarchy)
                 .SelectMany(go => go.components.OfType<MonoBehaviour>()).Where(b => b.awoken).ToList();
-            foreach (string message in new[] { "Start", "Update", "LateUpdate" })
+            foreach (string message in new[] { "Start", "Update" })
             {
                 foreach (MonoBehaviour b in scripts)
                 {
-                    bool run = b.isActiveAndEnabled && b.started != (message == "Start");
-                    b.started |= run;
-                    Send(b, run ? message : "", null);
+                    if (b.isActiveAndEnabled && b.started != (message == "Start"))
+                    {
+                        b.started = true;
+                        Send(b, message, null);
+                    }
                 }
             }
 
@@ -317,8 +318,6 @@ namespace UnityEngine
 
     public static class Time
     {
-        private static readonly Stopwatch Clock = Stopwatch.StartNew();
-
         /// <summary>Real seconds since the previous frame, capped at 0.1.</summary>
         public static float deltaTime { get; private set; }
 
@@ -326,7 +325,6 @@ namespace UnityEngine
         public static float time { get; private set; }
 
         public static int frameCount { get; private set; }
-        public static float realtimeSinceStartup => (float)Clock.Elapsed.TotalSeconds;
 
         internal static void Advance(float seconds)
         {

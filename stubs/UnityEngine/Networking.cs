@@ -56,7 +56,6 @@ namespace UnityEngine.Networking
     {
         public const string kHttpVerbGET = "GET";
         public const string kHttpVerbPOST = "POST";
-        public const string kHttpVerbPUT = "PUT";
 
         private readonly Dictionary<string, string> headers = new Dictionary<string, string>();
         private byte[] body;

@@ -105,7 +105,6 @@ namespace UnityEngine
             }
         }
 
-        public bool CompareTag(string tag) => this.tag == tag;
 
         public T AddComponent<T>() where T : Component => (T)this.AddComponent(typeof(T));
 
@@ -194,8 +193,6 @@ namespace UnityEngine
                 routine.done = true;
             }
         }
-
-        public void StopAllCoroutines() => Engine.coroutines.ForEach(c => c.done |= c.owner == this);
     }
 
     /// <summary>Position, z rotation and scale of an object, and its place in the hierarchy.</summary>

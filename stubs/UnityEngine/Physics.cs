@@ -66,7 +66,6 @@ namespace UnityEngine
 
         public Collider2D collider { get; }
         public Collider2D otherCollider { get; }
-        public Rigidbody2D rigidbody => this.collider.attachedRigidbody;
         public GameObject gameObject => this.collider.gameObject;
         public Transform transform => this.collider.transform;
     }

@@ -18,7 +18,6 @@ namespace UnityEngine.Events
     {
         private readonly List<Delegate> listeners = new List<Delegate>();
 
-        public void RemoveAllListeners() => this.listeners.Clear();
 
         protected void Add(Delegate call) => this.listeners.Add(call);
         protected void Remove(Delegate call) => this.listeners.Remove(call);
@@ -94,9 +93,6 @@ namespace UnityEngine.EventSystems
         public BaseEventData(EventSystem eventSystem)
         {
         }
-
-        public bool used { get; private set; }
-        public void Use() => this.used = true;
     }
 
     public class PointerEventData : BaseEventData

@@ -60,7 +60,7 @@ namespace Sukima.Example
                 {
                     Execute(words);
                 }
-                catch (Exception exception) when (exception is FormatException || exception is IndexOutOfRangeException)
+                catch (Exception exception) when (exception is FormatException || exception is IndexOutOfRangeException || exception is OverflowException)
                 {
                     Console.WriteLine("? " + line);
                 }

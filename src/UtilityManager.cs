@@ -66,7 +66,7 @@ public class UtilityManager : MonoBehaviour
         this.Api.GetByteDanceAdConfigObservable()
             .Do(response =>
             {
-                if (!response.Success)
+                if (!response.Success || response.Data.TiktokInfoList.Count == 0)
                 {
                     return;
                 }

@@ -33,6 +33,14 @@ namespace Sukima.Tests
             using var play = new Play(serverUp: false);
             play.Until(() => Host.Find("GameTop") != null);
             play.Until(() => Host.Find("ApiErrorWindow") != null);
+
+            // An ad config that lists no ads.
+            var asked = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            using (Play.Answering(asked, ("GET /v1/tiktok-info/kaba-cn", 200, "{\"TiktokInfoList\":[]}")))
+            {
+                play.Restart();
+                play.Until(() => Host.Find("GameTop") != null);
+            }
         }
 
         [Fact]
@@ -50,6 +58,24 @@ namespace Sukima.Tests
             Assert.Equal(id, PlayerPrefs.GetString("RentevanId"));
             Assert.NotEqual("stale", PlayerPrefs.GetString("OneTimeToken"));
             Assert.NotNull(Host.Find("Coins"));
+
+            // A confirmation, a registration or a one-time token that the server refuses ends the sign-in without an error.
+            var asked = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            using (Play.Answering(asked))
+            {
+                Assert.Null(play.Ended(play.Utility.Api.InitializeUserData()));
+                PlayerPrefs.DeleteKey("AccessToken");
+                Assert.Null(play.Ended(play.Utility.Api.InitializeUserData()));
+            }
+            PlayerPrefs.SetString("AccessToken", "confirmed");
+            PlayerPrefs.DeleteKey("OneTimeToken");
+            using (Play.Answering(asked, ("GET /v1/rentevan_ids", 200, "{\"RentevanId\":{\"RentevanId\":\"" + id + "\",\"Permission\":1}}")))
+            {
+                play.Restart();
+                play.Until(() => asked.Contains("POST /v1/onetime_token"));
+                Host.Run(0.3f);
+            }
+            Assert.DoesNotContain(play.Log, line => line.StartsWith("Exception"));
         }
 
         [Fact]

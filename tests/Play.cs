@@ -95,6 +95,18 @@ namespace Sukima.Tests
             return value;
         }
 
+        /// <summary>
+        /// Subscribes and runs frames until the source ends; the error it ended with, or null.
+        /// </summary>
+        public System.Exception Ended<T>(UniRx.IObservable<T> source)
+        {
+            System.Exception error = null;
+            var ended = false;
+            UniRx.Observable.Subscribe(source, x => { }, e => { error = e; ended = true; }, () => ended = true);
+            this.Until(() => ended);
+            return error;
+        }
+
         public GameObject Find(string name, int nth = 1)
         {
             var found = Host.Find(name, nth);
@@ -132,6 +144,37 @@ namespace Sukima.Tests
         public static void SetField(object target, string name, object value)
         {
             target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
+        }
+
+        /// <summary>
+        /// Points the game's requests at a server that answers each listed "METHOD /path" with its status and JSON
+        /// body and every other request with 503; <paramref name="asked"/> gets the requests it has answered.
+        /// </summary>
+        public static System.Net.HttpListener Answering(System.Collections.Concurrent.ConcurrentQueue<string> asked, params (string Route, int Status, string Body)[] answers)
+        {
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            var url = "http://127.0.0.1:" + ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var listener = new System.Net.HttpListener();
+            listener.Prefixes.Add(url + "/");
+            listener.Start();
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                while (listener.IsListening)
+                {
+                    var context = listener.GetContext();
+                    var route = context.Request.HttpMethod + " " + context.Request.Url.AbsolutePath;
+                    var answer = System.Linq.Enumerable.FirstOrDefault(answers, a => a.Route == route);
+                    var body = System.Text.Encoding.UTF8.GetBytes(answer.Body ?? "{}");
+                    context.Response.StatusCode = answer.Route == null ? 503 : answer.Status;
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                    asked.Enqueue(route);
+                }
+            });
+            System.Environment.SetEnvironmentVariable("SUKIMA_SERVER", url);
+            return listener;
         }
 
         public void Dispose()

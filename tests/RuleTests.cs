@@ -197,19 +197,24 @@ namespace Sukima.Tests
             Assert.InRange(up.Max(), 137f, 168f);
             var down = Until(mover, (x, before) => x > before);
             Assert.InRange(down.Min(), -8f, 23f);
-            Until(mover, (x, before) => x > 60f);
+            Until(mover, (x, before) => x > 110f);
             Assert.Equal(0f, mover.localPosition.y);
+
+            // A shorter path, given past its end, starts from its first point.
+            mover.GetComponent<PathNavigation>().Path = new[] { Point(0f, speed: 300f), Point(40f) };
+            Until(mover, (x, before) => x < 30f);
         }
 
         [Fact]
         public void AResetPointPutsTheObjectBackAtTheFirstPoint()
         {
-            var mover = Mover(Point(0f, speed: 300f), Point(160f, reset: true));
-            var xs = Until(mover, (x, before) => x < before);
-            Assert.True(xs[xs.Count - 2] > 100f);
+            var mover = Mover(Point(0f, speed: 300f), Point(160f), Point(80f, reset: true));
+            Until(mover, (x, before) => x < before);
+            var xs = Until(mover, (x, before) => x < before - 40f);
+            Assert.InRange(xs[xs.Count - 2], 80f, 110f);
             Assert.Equal(Vector3.zero, mover.localPosition);
-            Until(mover, (x, before) => x > 60f);
-            Assert.True(xs.Skip(1).Zip(xs, (x, before) => x >= before).Take(xs.Count - 2).All(forward => forward));
+            // On to the point after the first.
+            Until(mover, (x, before) => x > 120f);
         }
 
         [Fact]
@@ -233,9 +238,9 @@ namespace Sukima.Tests
         {
             var mover = Mover(Point(0f, speed: 300f), Point(120f, delay: 0.5f));
             Until(mover, (x, before) => x > 97f);
-            var held = 0;
-            Until(mover, (x, before) => (held += x == before ? 1 : 0) >= 0 && x < before);
-            Assert.True(held >= 5, "held " + held + " frames");
+            var held = 0f;
+            Until(mover, (x, before) => (held += x == before ? Time.deltaTime : 0f) >= 0f && x < before);
+            Assert.InRange(held, 0.4f, 0.7f);
         }
     }
 
@@ -434,6 +439,7 @@ namespace Sukima.Tests
             gun.ShotCount = 3;
             RuleTests.Call(game, "AddRewardPoints");
             Assert.Equal(before + 100, points.Value);
+            Assert.Equal(points.Value, Play.Field(game, "trueGamePoints"));
             Assert.Equal((0, 0, 2, 0), Chain());
         }
 

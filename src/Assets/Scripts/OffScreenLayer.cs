@@ -138,7 +138,7 @@ public class OffScreenLayer : MonoBehaviour
         player.gameObject.SetActive(true);
         this.kawa.SetActive(false);
         this.uncursedEffect.SetActive(false);
-        player.GetComponent<Transform>().localScale = new Vector3(2f, 2f, 2f);
+        player.GetComponent<Transform>().localScale = new Vector3(2f * player.SpineDirection, 2f, 2f);
         this.kawa.GetComponent<Transform>().localScale = new Vector3(2f, 2f, 2f);
         this.kawa.GetComponent<Transform>().localPosition = this.PlayerPosition;
         this.kawaNormal.GetComponent<Transform>().localScale = new Vector3(2f, 2f, 2f);

@@ -132,7 +132,7 @@ namespace Albevio.Battle
         {
             if (digits.Length > 0)
             {
-                if (digits[0].Digit.texture == digitSourceTexture)
+                if (digits[0].Digit.texture == digitSourceTexture && (delimiters.Length == 0 || delimiters[0].GetComponent<RawImage>().texture == delimiterSourceTexture))
                 {
                     return;
                 }
@@ -167,7 +167,7 @@ namespace Albevio.Battle
 
         public void AddValue(int value)
         {
-            if (value > maxValue && !IsAutomatic)
+            if (this.value + value > maxValue && !IsAutomatic)
             {
                 return;
             } else
@@ -180,13 +180,13 @@ namespace Albevio.Battle
 
         public void AddValue(float value)
         {
-            if (value > maxValue && !IsAutomatic)
+            if (valueFloat + value > maxValue && !IsAutomatic)
             {
                 return;
             }
             else
             {
-                this.value += (int)value;
+                this.value = (int)(valueFloat + value);
                 valueFloat += value;
                 AdjustDigits();
             }
@@ -194,7 +194,7 @@ namespace Albevio.Battle
 
         public void SubstractValue(int value)
         {
-            if (value < minValue && !IsAutomatic)
+            if (this.value - value < minValue && !IsAutomatic)
             {
                 return;
             }
@@ -208,7 +208,7 @@ namespace Albevio.Battle
 
         public void SubstractValue(float value)
         {
-            if (value < minValue && !IsAutomatic)
+            if (valueFloat - value < minValue && !IsAutomatic)
             {
                 return;
             }

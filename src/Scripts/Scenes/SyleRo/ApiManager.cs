@@ -33,7 +33,9 @@ namespace Assets.Scenes.SyleRo
         {
             var flow =
                 from data in GetUserLoginData()
+                where data != null
                 from confirmation in this.ConfirmUserTokenObservable(data.AccessToken)
+                where confirmation.Success
                 select new { data, confirmation };
 
             return flow.SelectMany(d =>
@@ -49,7 +51,7 @@ namespace Assets.Scenes.SyleRo
                 }
 
                 this.userData = d.data;
-                return this.GetOneTimeTokenObservable(d.data.AccessToken, d.data.PermissionLevel, false).Select(tokenData =>
+                return this.GetOneTimeTokenObservable(d.data.AccessToken, d.data.PermissionLevel, false).Where(tokenData => tokenData.Success).Select(tokenData =>
                 {
                     return this.userData;
                 });

@@ -106,6 +106,7 @@ namespace Assets.Scenes
             setButton
                 .OnClickAsObservable()
                 .SelectMany(_ => { return utilityManager.Api.SetSkinObservable(SkinIndexToId(scrollCenterIndex), false); })
+                .Where(response => response.Success)
                 .Subscribe(_ =>
                 {
                     utilityManager.SkinCollection.SelectedSkinIndex = scrollCenterIndex;
@@ -271,7 +272,7 @@ namespace Assets.Scenes
             
             SetSlotParameters(skinObjects[backScrollIndex].gameObject, SlotPosition.Back);
             skinObjects[backScrollIndex].gameObject.SetActive(false);
-            backSlot.Locked = skinObjects[rightScrollIndex].Locked;
+            backSlot.Locked = skinObjects[backScrollIndex].Locked;
             backSlot.SkinSkeleton = skinObjects[backScrollIndex];
             backSlot.GetComponent<RectTransform>().localScale= Vector3.zero;
 

@@ -67,6 +67,7 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
             {
                 path = value;
                 pathDirection = 1;
+                nextPointIndex = 0;
                 InitializeNextPathPoint();
             }
         }
@@ -137,7 +138,7 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
         {
             if (this.delayTimer > TimeSpan.FromMilliseconds(0))
             {
-                this.delayTimer -= TimeSpan.FromMilliseconds(100);
+                this.delayTimer -= TimeSpan.FromSeconds(Time.deltaTime);
             }
             else
             {
@@ -195,7 +196,7 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
             rect.localPosition = path[0].Position;
 
             pathDirection = 1;
-            nextPointIndex = 1;
+            nextPointIndex = 0;
         }
 
 

@@ -213,7 +213,7 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
                         .SelectMany(_ => this.gameStartPanel.transform.DOScaleObservable(0f, 0.2f))
                         .Subscribe(_ =>
                         {
-                            this.map[0].GetComponent<GameLevel>().IsActive = true;
+                            this.map[this.currentLevelIndex].GetComponent<GameLevel>().IsActive = true;
                             this.isGameStarted = true;
                             this.isGameStartAnimation = false;
                         })
@@ -661,6 +661,7 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
                     });
             }
             this.gamePoints.AddValue(this.pointsPerLevel);
+            this.trueGamePoints = this.gamePoints.Value;
             this.chainCount.Value = 0;
             this.chainBonus = 0;
             this.chain = 0;

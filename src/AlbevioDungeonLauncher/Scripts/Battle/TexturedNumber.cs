@@ -186,8 +186,8 @@ namespace Albevio.Battle
             }
             else
             {
-                this.value = (int)(valueFloat + value);
                 valueFloat += value;
+                this.value = (int)valueFloat;
                 AdjustDigits();
             }
         }

@@ -301,26 +301,26 @@ public class GameTop : MonoBehaviour
     {
         for (int i = 0; i < StageManager.StageCount; ++i)
         {
-            GameObject prefab = Instantiate(stagePrefab, stageContent.transform);
+            GameObject stage = Instantiate(stagePrefab, stageContent.transform);
             int index = i + 1;
-            prefab.GetComponent<RectTransform>().localPosition = Vector3.zero;
-            prefab.GetComponent<RectTransform>().localScale = Vector3.one;
+            stage.GetComponent<RectTransform>().localPosition = Vector3.zero;
+            stage.GetComponent<RectTransform>().localScale = Vector3.one;
             if (i < stageList.Length)
             {
-                prefab.GetComponent<Stage>().SetStageLevel(index, stageList[i].HighScore, stageList[i].HighChain);
+                stage.GetComponent<Stage>().SetStageLevel(index, stageList[i].HighScore, stageList[i].HighChain);
             }
             else
             {
-                prefab.GetComponent<Stage>().SetStageLevel(index, 0, 0);
+                stage.GetComponent<Stage>().SetStageLevel(index, 0, 0);
             }
 
             if (i > utilityManager.LastClearedStage)
             {
-                prefab.GetComponent<Stage>().Lock = true;
+                stage.GetComponent<Stage>().Lock = true;
             }
             else
             {
-                prefab.GetComponent<Button>()
+                stage.GetComponent<Button>()
                     .OnClickAsObservable()
                     .Do(_ =>
                     {
@@ -329,7 +329,7 @@ public class GameTop : MonoBehaviour
                         SceneManager.LoadScene("SukimaGame");
                     })
                     .Subscribe()
-                    .AddTo(prefab);
+                    .AddTo(stage);
             }
         }
     }

@@ -662,9 +662,9 @@ namespace Assets.Scenes.SyleRo
         {
             var platform = string.Empty;
             platform = "Android-CN-Taptap";
-            var ex = $"tiktok-info/kaba-cn?platform={platform}";
+            var path = $"tiktok-info/kaba-cn?platform={platform}";
 
-            UnityWebRequest request = UnityWebRequest.Get(this.GetRequestString(ex));
+            UnityWebRequest request = UnityWebRequest.Get(this.GetRequestString(path));
             return this.SendRequest(request, observer, true, false);
         }
         #endregion

@@ -442,29 +442,29 @@ namespace Assets.Scenes
             var slotParameters = GetSlotParameters(destination);
 
             // Slot transition
-            var leftSlotObservable =
+            var slotPositionObservable =
                 currentSlot.transform
                     .DOLocalMoveObservable(slotParameters.slotPosition, 0.3f);
 
 
-            var rightSlotObservable =
+            var slotScaleObservable =
                 currentSlot.transform
                     .DOScaleObservable(slotParameters.slotScale, 0.3f);
 
             // Object position
-            var leftObjectPositionObservable =
+            var spinePositionObservable =
                 currentSlot.SkinSkeleton.transform
                     .DOLocalMoveObservable(slotParameters.spinePosition, 0.3f);
 
-            var rightObjectPositionObservable =
+            var spineScaleObservable =
                 currentSlot.SkinSkeleton.transform
                     .DOScaleObservable(slotParameters.spineScale, 0.3f);
 
             return Observable.WhenAll(
-                leftSlotObservable,
-                rightSlotObservable,
-                leftObjectPositionObservable,
-                rightObjectPositionObservable);
+                slotPositionObservable,
+                slotScaleObservable,
+                spinePositionObservable,
+                spineScaleObservable);
         }
 
         private SlotParameters GetSlotParameters(SlotPosition position)

@@ -28,8 +28,8 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
 
         public static IObservable<GameObject> LoadNewLevel(string name, string asset, Transform parent, IObservable<float> onWorldSpeedChanged)
         {
-            var asset_ = Resources.Load<TextAsset>(asset);
-            var descriptor = JsonConvert.DeserializeObject<LevelDescriptor>(asset_.text);
+            var textAsset = Resources.Load<TextAsset>(asset);
+            var descriptor = JsonConvert.DeserializeObject<LevelDescriptor>(textAsset.text);
 
             var level = new GameObject(name);
             level.transform.SetParent(parent);

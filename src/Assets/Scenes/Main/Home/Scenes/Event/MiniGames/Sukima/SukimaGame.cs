@@ -740,9 +740,9 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
                 this.spineBackground.GetComponent<Transform>().localPosition = new Vector3(x: 0f, y: 0f, z: 0f);
                 this.spineBackground.GetComponent<Transform>().localScale = new Vector3(x: 1f, y: 1f, z: 1f);
                 this.onWorldSpeedChangedSubject.OnNext(0);
-                foreach (GameObject map in this.map)
+                foreach (GameObject level in this.map)
                 {
-                    map.GetComponent<GameLevel>().IsActive = false;
+                    level.GetComponent<GameLevel>().IsActive = false;
                 }
             }
             return EnteringRepeatModeAnimation(continuation)

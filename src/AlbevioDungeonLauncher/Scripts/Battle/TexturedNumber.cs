@@ -232,7 +232,6 @@ namespace Albevio.Battle
             foreach (var digit in digits)
             {
                 int number = valueBuffer % 10;
-                float numberIndent = 0.1f * (number % 10);
 
                 digit.Digit.uvRect = new Rect(new Vector2(0.1f * (number % 10), 0), new Vector2(0.1f, 1));
                 valueBuffer = (int)(valueBuffer * 0.1f);

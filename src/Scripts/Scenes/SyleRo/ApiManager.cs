@@ -660,8 +660,7 @@ namespace Assets.Scenes.SyleRo
         /// <param name="observer">返回值</param>
         private IEnumerator GetByteDanceAdConfig(IObserver<ApiResponse<ByteDanceAdConfigModel>> observer)
         {
-            var platform = string.Empty;
-            platform = "Android-CN-Taptap";
+            var platform = "Android-CN-Taptap";
             var path = $"tiktok-info/kaba-cn?platform={platform}";
 
             UnityWebRequest request = UnityWebRequest.Get(this.GetRequestString(path));

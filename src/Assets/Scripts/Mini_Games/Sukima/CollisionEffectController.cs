@@ -18,7 +18,7 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
                 effect.GetComponent<Transform>().localPosition = collision.gameObject.GetComponent<Transform>().localPosition;
                 effect.GetComponent<Transform>().localScale = new Vector3(1f, 1f, 1f);
 
-                var fireAutodestroy = effect.AddComponent<EffectAutoDestroyable>();
+                effect.AddComponent<EffectAutoDestroyable>();
             }
         }
 

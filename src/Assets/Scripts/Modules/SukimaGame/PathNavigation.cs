@@ -126,7 +126,7 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
 
         private bool PointPassed(Vector3 position, Vector3 destination)
         {
-            if (Math.Round((double)(destination * 0.01f - position * 0.01f).sqrMagnitude, 1) == 0)
+            if (Math.Round((destination * 0.01f - position * 0.01f).sqrMagnitude, 1) == 0)
             {
                 return true;
             }

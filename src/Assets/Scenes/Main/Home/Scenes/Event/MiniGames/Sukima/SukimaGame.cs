@@ -391,7 +391,7 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
                     this.destroyedEffect.SetActive(false);
                     if (this.player.GetComponent<BeamGun>().Shoot(new Vector3(x: 10f, y:0f, z:0f)))
                     {
-                        Spine.TrackEntry trackEntry = this.offScreenLayer.PlayerSpine.AnimationState.SetAnimation(0, offScreenLayer.PlayerAnimations[OffScreenLayer.AnimationStates.Attack], false);
+                        this.offScreenLayer.PlayerSpine.AnimationState.SetAnimation(0, offScreenLayer.PlayerAnimations[OffScreenLayer.AnimationStates.Attack], false);
                         offScreenLayer.PlayerSpine.AnimationState.AddAnimation(0, offScreenLayer.PlayerAnimations[OffScreenLayer.AnimationStates.Idle], true, 0);
 
                         this.utilityManager.SeSource.clip = this.soundEffects["fire_ball"];

@@ -68,7 +68,7 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
             var hitAnim = Instantiate(bulletDestroyAnimation, transform);
             hitAnim.GetComponent<Transform>().localPosition = bullet.GetComponent<Transform>().localPosition;
             hitAnim.GetComponent<Transform>().localScale = new Vector3(1,1,1);
-            var autoDestroyer = hitAnim.AddComponent<EffectAutoDestroyable>();
+            hitAnim.AddComponent<EffectAutoDestroyable>();
                                        
             bulletInUse = false;
             bullet.gameObject.SetActive(false);

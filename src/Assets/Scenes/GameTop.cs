@@ -416,7 +416,7 @@ public class GameTop : MonoBehaviour
 
         UniRx.IObservable<long> timer = Observable.Timer(TimeSpan.Zero, TimeSpan.FromMilliseconds(1.0));
 
-        substractor.Zip(timer.Delay(TimeSpan.FromMilliseconds(0.0d)), (n, t) => n)
+        substractor.Zip(timer.Delay(TimeSpan.Zero), (n, t) => n)
             .Do(number =>
             {
                 this.gamePoints.SubstractValue(number);

@@ -36,7 +36,7 @@ public class OffScreenLayer : MonoBehaviour
 
         uncursedEffect = Instantiate(Resources.Load<GameObject>("GameAssets/uncurse"), playerCanvasTransform);
         uncursedEffect.GetComponent<Transform>().localPosition = new Vector3(-80f, -15f, 0f);
-        uncursedEffect.GetComponent<Transform>().localScale = new Vector3(1f, 1f, 1f);
+        uncursedEffect.GetComponent<Transform>().localScale = Vector3.one;
         uncursedEffect.SetActive(false);
 
         return Observable.WhenAll(InitializePlayerSpine(), LoadKawaNormalSpine(), LoadKawaSpine());

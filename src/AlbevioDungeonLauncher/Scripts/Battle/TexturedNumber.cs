@@ -269,7 +269,7 @@ namespace Albevio.Battle
                 for (int i = digits.Length; i < digitCount; i++)
                 {
                     GameObject digitTemp = Instantiate(digitPrefab, this.transform);
-                    digitTemp.GetComponent<Transform>().localScale = new Vector3(1, 1, 1);
+                    digitTemp.GetComponent<Transform>().localScale = Vector3.one;
                     digitsTemp[i] = digitTemp.GetComponent<TexturedDigit>();
                 }
                 foreach (var digit in digitsTemp)
@@ -324,7 +324,7 @@ namespace Albevio.Battle
                 for (int i = delimiters.Length; i < delimiterCount; i++)
                 {
                     GameObject delimiterTemp = Instantiate(delimiterPrefab, this.transform);
-                    delimiterTemp.GetComponent<Transform>().localScale = new Vector3(1, 1, 1);
+                    delimiterTemp.GetComponent<Transform>().localScale = Vector3.one;
                     delimiterTemps[i] = delimiterTemp;
                 }
                 foreach (var delimiter in delimiterTemps)

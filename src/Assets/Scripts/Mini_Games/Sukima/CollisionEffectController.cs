@@ -16,7 +16,7 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
 
                 var effect = Instantiate<GameObject>(this.EffectPrefab, collision.transform.parent);
                 effect.GetComponent<Transform>().localPosition = collision.gameObject.GetComponent<Transform>().localPosition;
-                effect.GetComponent<Transform>().localScale = new Vector3(1f, 1f, 1f);
+                effect.GetComponent<Transform>().localScale = Vector3.one;
 
                 effect.AddComponent<EffectAutoDestroyable>();
             }

@@ -11,17 +11,17 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
         {
             var level = new GameObject(name);
             level.transform.SetParent(parent);
-            level.GetComponent<Transform>().localPosition = new Vector3(0f, 0f, 0f);
-            level.GetComponent<Transform>().localScale = new Vector3(1f, 1f, 1f);
+            level.GetComponent<Transform>().localPosition = Vector3.zero;
+            level.GetComponent<Transform>().localScale = Vector3.one;
 
             var gameLevel = level.AddComponent<GameLevel>();
             gameLevel.Containers = new ObstacleContainer[2];
 
-            gameLevel.Containers[0] = ObstacleConstructor.ConstructNewContainer(new Vector2(1f, 1f), new Vector3(0f, 0f, 0f), 0f, level.transform, onWorldSpeedChanged, gameLevel.OnActiveChanged);
-            gameLevel.Containers[0].Obstacles[0] = ObstacleConstructor.ConstructNewObstacle(Obstacle.ObstacleType.Plank, new Vector3(0f, 0f, 0f), null, 5f, gameLevel.Containers[0].transform, onWorldSpeedChanged, gameLevel.OnActiveChanged);
+            gameLevel.Containers[0] = ObstacleConstructor.ConstructNewContainer(Vector2.one, Vector3.zero, 0f, level.transform, onWorldSpeedChanged, gameLevel.OnActiveChanged);
+            gameLevel.Containers[0].Obstacles[0] = ObstacleConstructor.ConstructNewObstacle(Obstacle.ObstacleType.Plank, Vector3.zero, null, 5f, gameLevel.Containers[0].transform, onWorldSpeedChanged, gameLevel.OnActiveChanged);
 
-            gameLevel.Containers[1] = ObstacleConstructor.ConstructNewContainer(new Vector2(1f, 1f), new Vector3(0f, 0f, 0f), 0f, level.transform, onWorldSpeedChanged, gameLevel.OnActiveChanged);
-            gameLevel.Containers[1].Obstacles[0] = ObstacleConstructor.ConstructNewObstacle(Obstacle.ObstacleType.Circle, new Vector3(0f, 0f, 0f), null, 5f, gameLevel.Containers[1].transform, onWorldSpeedChanged, gameLevel.OnActiveChanged);
+            gameLevel.Containers[1] = ObstacleConstructor.ConstructNewContainer(Vector2.one, Vector3.zero, 0f, level.transform, onWorldSpeedChanged, gameLevel.OnActiveChanged);
+            gameLevel.Containers[1].Obstacles[0] = ObstacleConstructor.ConstructNewObstacle(Obstacle.ObstacleType.Circle, Vector3.zero, null, 5f, gameLevel.Containers[1].transform, onWorldSpeedChanged, gameLevel.OnActiveChanged);
 
             return Observable.Return(level);
         }
@@ -33,15 +33,15 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
 
             var level = new GameObject(name);
             level.transform.SetParent(parent);
-            level.GetComponent<Transform>().localPosition = new Vector3(0f, 0f, 0f);
-            level.GetComponent<Transform>().localScale = new Vector3(1f, 1f, 1f);
+            level.GetComponent<Transform>().localPosition = Vector3.zero;
+            level.GetComponent<Transform>().localScale = Vector3.one;
 
             var gameLevel = level.AddComponent<GameLevel>();
             gameLevel.Containers = new ObstacleContainer[descriptor.containers.Length];
 
             for (var i = 0; i < descriptor.containers.Length; i++)
             {
-                gameLevel.Containers[i] = ObstacleConstructor.ConstructNewContainer(new Vector2(1f, 1f), new Vector3(descriptor.containers[i].PositionX, descriptor.containers[i].PositionY, descriptor.containers[i].PositionZ), descriptor.containers[i].Rotation, level.transform, onWorldSpeedChanged, gameLevel.OnActiveChanged);
+                gameLevel.Containers[i] = ObstacleConstructor.ConstructNewContainer(Vector2.one, new Vector3(descriptor.containers[i].PositionX, descriptor.containers[i].PositionY, descriptor.containers[i].PositionZ), descriptor.containers[i].Rotation, level.transform, onWorldSpeedChanged, gameLevel.OnActiveChanged);
                 gameLevel.Containers[i].Obstacles = new GameObject[descriptor.containers[i].obstacles.Length];
 
                 for (var j = 0; j < descriptor.containers[i].obstacles.Length; j++)

@@ -19,7 +19,7 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
             container.GetComponent<RectTransform>().sizeDelta = size;
             container.transform.SetParent(parent.transform);
             container.GetComponent<Transform>().localPosition = position;
-            container.GetComponent<Transform>().localScale = new Vector3(1f, 1f, 1f);
+            container.GetComponent<Transform>().localScale = Vector3.one;
             container.GetComponent<ObstacleContainer>().Obstacles = new GameObject[1];
             container.GetComponent<Rotation>().RotationZ = rotation;
 
@@ -49,7 +49,7 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
                 obstacle.GetComponent<Transform>().localPosition = position;
             }
 
-            obstacle.GetComponent<Transform>().localScale = new Vector3(1f, 1f, 1f);
+            obstacle.GetComponent<Transform>().localScale = Vector3.one;
             obstacle.GetComponent<PathNavigation>().Path = path;
             obstacle.GetComponent<Rotation>().RotationZ = rotation;
 

@@ -280,7 +280,7 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
 
             this.pointsLeft = points.Value;
 
-            return Observable.Zip(slowedDownIterations, timer.Delay(TimeSpan.FromMilliseconds(0)), (n, t) => n)
+            return Observable.Zip(slowedDownIterations, timer.Delay(TimeSpan.Zero), (n, t) => n)
                .Do((number) =>
                {
                    this.pointsLeft -= number;
@@ -326,7 +326,7 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
 
             var timer = Observable.Timer(TimeSpan.Zero, TimeSpan.FromMilliseconds(1));
 
-            slowedDownIterations.Zip(timer.Delay(TimeSpan.FromMilliseconds(0)), (n, t) => n)
+            slowedDownIterations.Zip(timer.Delay(TimeSpan.Zero), (n, t) => n)
                .Do((number) =>
                {
                    gameCoinsCounter.AddValue(number);

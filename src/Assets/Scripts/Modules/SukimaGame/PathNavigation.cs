@@ -16,7 +16,7 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
             [SerializeField] private float speedOnExit;
             [SerializeField] private bool isSpeedChanger;
             [SerializeField] private bool isResetPoint;
-            [SerializeField] private Vector3 point = new Vector3(0f, 0f, 0f);
+            [SerializeField] private Vector3 point = Vector3.zero;
 
             public Vector3 Position
             {
@@ -136,7 +136,7 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
 
         private void TimerTick()
         {
-            if (this.delayTimer > TimeSpan.FromMilliseconds(0))
+            if (this.delayTimer > TimeSpan.Zero)
             {
                 this.delayTimer -= TimeSpan.FromSeconds(Time.deltaTime);
             }

@@ -244,7 +244,7 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
                 else
                 {
                     this.gameTimer.ResetToSourceTexture();
-                    this.timeIcon.GetComponent<RawImage>().color = new Color(r: 1f, g: 1f, b: 1f, a: 1f);
+                    this.timeIcon.GetComponent<RawImage>().color = Color.white;
                 }
             }
         }
@@ -396,7 +396,7 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
 
                         this.utilityManager.SeSource.clip = this.soundEffects["fire_ball"];
                         this.utilityManager.SeSource.Play();
-                        this.utilityManager.VoiceSource.clip = this.voice[UnityEngine.Random.Range(0, 3)];
+                        this.utilityManager.VoiceSource.clip = this.voice[UnityEngine.Random.Range(0, this.voice.Length)];
                         this.utilityManager.VoiceSource.Play();
                     }
                 })
@@ -582,7 +582,7 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
             this.utilityManager.SeSource.Play();
             return Observable.WhenAll(
                     this.map[this.currentLevelIndex].transform.DOLocalMoveObservable(-LevelPositionIndent, 0.5f, false),
-                    this.map[this.nextLevelIndex].transform.DOLocalMoveObservable(new Vector3(0f ,0f ,0f), 0.5f, false))
+                    this.map[this.nextLevelIndex].transform.DOLocalMoveObservable(Vector3.zero, 0.5f, false))
                 .SelectMany(_ =>
                 {
                     this.map[this.nextLevelIndex].GetComponent<GameLevel>().IsActive = true;
@@ -656,7 +656,7 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
                     Observable.WhenAll(this.timeReward.transform.DOLocalMoveObservable(this.gameTimer.GetComponent<Transform>().localPosition, 0.3f, false),
                      this.timeReward.transform.DOScaleObservable(0f, 0.2f)))
                     .Do(_ => {
-                        this.timeReward.GetComponent<Transform>().localPosition = new Vector3(x: 0f, y: 0f, z: 0f);
+                        this.timeReward.GetComponent<Transform>().localPosition = Vector3.zero;
                         this.gameTimer.AddValue(this.timeRewardValue);
                     });
             }
@@ -694,15 +694,15 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
             this.player.GetComponent<BeamGun>().ShotCount = 0;
 
             this.target.GetComponent<Transform>().localPosition -= LevelPositionIndent;
-            this.backgroundBackLayer.GetComponent<RawImage>().color = new Color(r: 1f, g: 1f, b: 1f, a: 1f);
-            this.backgroundFrontLayer.GetComponent<RawImage>().color = new Color(r: 1f, g: 1f, b: 1f, a: 1f);
-            this.timeIcon.GetComponent<RawImage>().color = new Color(r: 1f, g: 1f, b: 1f, a: 1f);
+            this.backgroundBackLayer.GetComponent<RawImage>().color = Color.white;
+            this.backgroundFrontLayer.GetComponent<RawImage>().color = Color.white;
+            this.timeIcon.GetComponent<RawImage>().color = Color.white;
             this.gameTimer.ResetToSourceTexture();
             isRepeatMode = false;
             this.offScreenLayer.ResetPlayer(false);
             this.spineBackground.transform.SetParent(this.spineLayer);
-            this.spineBackground.GetComponent<Transform>().localPosition = new Vector3(x: 0f, y: 0f, z: 0f);
-            this.spineBackground.GetComponent<Transform>().localScale = new Vector3(x: 1f, y: 1f, z: 1f);
+            this.spineBackground.GetComponent<Transform>().localPosition = Vector3.zero;
+            this.spineBackground.GetComponent<Transform>().localScale = Vector3.one;
         }
 
         private void ResetGameParametersToContinue()
@@ -716,15 +716,15 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
             this.startTime = DateTime.Now;
             this.onWorldSpeedChangedSubject.OnNext(1);
             this.player.GetComponent<BeamGun>().ShotCount = 0;
-            this.backgroundBackLayer.GetComponent<RawImage>().color = new Color(r: 1f, g: 1f, b: 1f, a: 1f);
-            this.backgroundFrontLayer.GetComponent<RawImage>().color = new Color(r: 1f, g: 1f, b: 1f, a: 1f);
-            this.timeIcon.GetComponent<RawImage>().color = new Color(r: 1f, g: 1f, b: 1f, a: 1f);
+            this.backgroundBackLayer.GetComponent<RawImage>().color = Color.white;
+            this.backgroundFrontLayer.GetComponent<RawImage>().color = Color.white;
+            this.timeIcon.GetComponent<RawImage>().color = Color.white;
             this.gameTimer.ResetToSourceTexture();
             this.isRepeatMode = false;
             this.offScreenLayer.ResetPlayer(false);
             this.spineBackground.transform.SetParent(this.spineLayer);
-            this.spineBackground.GetComponent<Transform>().localPosition = new Vector3(x: 0f, y: 0f, z: 0f);
-            this.spineBackground.GetComponent<Transform>().localScale = new Vector3(x: 1f, y: 1f, z: 1f);
+            this.spineBackground.GetComponent<Transform>().localPosition = Vector3.zero;
+            this.spineBackground.GetComponent<Transform>().localScale = Vector3.one;
             this.offScreenLayer.PlayerSpine.AnimationState.SetAnimation(0, offScreenLayer.PlayerAnimations[OffScreenLayer.AnimationStates.Idle], true);
         }
 
@@ -737,8 +737,8 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
             {
                 this.offScreenLayer.ActivatePlayerSpin();
                 this.spineBackground.transform.SetParent(this.resultPanel.GetComponent<ResultPanel>().SpineLayer);
-                this.spineBackground.GetComponent<Transform>().localPosition = new Vector3(x: 0f, y: 0f, z: 0f);
-                this.spineBackground.GetComponent<Transform>().localScale = new Vector3(x: 1f, y: 1f, z: 1f);
+                this.spineBackground.GetComponent<Transform>().localPosition = Vector3.zero;
+                this.spineBackground.GetComponent<Transform>().localScale = Vector3.one;
                 this.onWorldSpeedChangedSubject.OnNext(0);
                 foreach (GameObject level in this.map)
                 {

@@ -30,8 +30,8 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
             
             bullet = Instantiate(Resources.Load<GameObject>("GameAssets/Bullet"), transform);
             bulletDestroyAnimation = Resources.Load<GameObject>("GameAssets/fire_hit");
-            bullet.GetComponent<Transform>().localPosition = new Vector3(0,0,0);
-            bullet.GetComponent<Transform>().localScale = new Vector3(1,1,1);
+            bullet.GetComponent<Transform>().localPosition = Vector3.zero;
+            bullet.GetComponent<Transform>().localScale = Vector3.one;
 
             var colliderTrigger = bullet.AddComponent<ColliderTrigger2D>();
             colliderTrigger.OnTriggerEnter.Subscribe(_ =>
@@ -67,7 +67,7 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
 
             var hitAnim = Instantiate(bulletDestroyAnimation, transform);
             hitAnim.GetComponent<Transform>().localPosition = bullet.GetComponent<Transform>().localPosition;
-            hitAnim.GetComponent<Transform>().localScale = new Vector3(1,1,1);
+            hitAnim.GetComponent<Transform>().localScale = Vector3.one;
             hitAnim.AddComponent<EffectAutoDestroyable>();
                                        
             bulletInUse = false;
@@ -87,14 +87,14 @@ namespace Assets.Scenes.Main.Home.Scenes.Event.MiniGames.Sukima
             
             bullet.gameObject.SetActive(true);
             
-            bullet.gameObject.GetComponent<Transform>().localPosition = new Vector3(0,0,0);
+            bullet.gameObject.GetComponent<Transform>().localPosition = Vector3.zero;
             Vector3 start = bullet.GetComponent<RectTransform>().localPosition;
             Vector3 direction = Vector3.Normalize(destination - start);
             Vector3 normalizedVelocity = direction * bulletVelocity * 20;
             
             Rigidbody2D rigidbody2D = bullet.GetComponent<Rigidbody2D>();
             
-            rigidbody2D.velocity = new Vector2(0, 0);
+            rigidbody2D.velocity = Vector2.zero;
             rigidbody2D.AddForce(new Vector2(normalizedVelocity.x, normalizedVelocity.y), ForceMode2D.Impulse);
             ShotCount++;
             return true;
